@@ -59,11 +59,18 @@ public class Form1Tests : IDisposable
 			Part("application/octet-stream; name=\"q?*.bin\"", "attachment", "BIN"));
 	}
 
-	Form1 Open(bool subDirs)
+	// A new window, shown (which runs its Load) and disposed with the test.
+	Form1 Shown()
 	{
 		Form1 form = new Form1();
 		forms.Add(form);
 		form.Show();
+		return form;
+	}
+
+	Form1 Open(bool subDirs)
+	{
+		Form1 form = Shown();
 		Find(form, "txtInPath").Text = input;
 		Find(form, "txtOutPath").Text = output;
 		((CheckBox)Find(form, "chkIncludeSubDirs")).Checked = subDirs;
@@ -180,9 +187,7 @@ public class Form1Tests : IDisposable
 		Click(Open(false), "btnGo");
 		Assert.Equal("false", Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach").GetValue("DoSubDirs"));
 
-		Form1 again = new Form1();
-		forms.Add(again);
-		again.Show();
+		Form1 again = Shown();
 		Assert.Equal("msgdetach Trial Version 1.0.1", again.Text);
 		Assert.Equal(input, Find(again, "txtInPath").Text);
 		Assert.Equal(output, Find(again, "txtOutPath").Text);
