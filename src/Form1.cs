@@ -266,10 +266,13 @@ namespace msgdetach
 			btnGo.Text = "Working ...";
 			btnGo.Refresh();
 			DirectoryInfo folder = new DirectoryInfo(txtInPath.Text);
-			TraverseFolder(folder);
-			btnGo.Text = "Extract Attachments Now!";
-			btnGo.Enabled = true;
-			btnGo.Refresh();
+			try { TraverseFolder(folder); }
+			finally
+			{
+				btnGo.Text = "Extract Attachments Now!";
+				btnGo.Enabled = true;
+				btnGo.Refresh();
+			}
 			MessageBox.Show("ok done.");
 
 		}
@@ -303,15 +306,12 @@ namespace msgdetach
 
 		private void GetRegistryValues()
 		{
-			// Each key level is created before the next is opened, because OpenSubKey returns null
-			// for a missing key. The values sit under HKEY_LOCAL_MACHINE, so opening for write
-			// needs rights there.
-			RegistryKey rk1 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-			rk1.CreateSubKey("CalneVo");
-			rk1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo", true);
-			rk1.CreateSubKey("msgdetach");
+			// Opened for reading only, so no rights are needed under HKEY_LOCAL_MACHINE; the key
+			// is missing (OpenSubKey returns null) until StoreRegistryValues first creates it.
 			RegistryKey rk2 = Registry.LocalMachine;
 			rk2 = rk2.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach");
+			if (rk2 == null)
+				return;
 			object temp = rk2.GetValue("OutputFolder");
 			if (temp != null)
 				txtOutPath.Text = temp.ToString();
@@ -322,24 +322,31 @@ namespace msgdetach
 			temp = rk2.GetValue("DoSubDirs");
 			if (temp != null)
 				chkIncludeSubDirs.Checked = (temp.ToString() == "true" ? true : false);
+			rk2.Close();
 		}
 
 		private void StoreRegistryValues()
 		{
+			// Each key level is created before the next is opened, because OpenSubKey returns null
+			// for a missing key. The values sit under HKEY_LOCAL_MACHINE, so opening for write
+			// needs rights there.
 			RegistryKey rk1 = Registry.LocalMachine.OpenSubKey("SOFTWARE", true);
-			rk1.CreateSubKey("CalneVo");
+			rk1.CreateSubKey("CalneVo").Close();
+			rk1.Close();
 			rk1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo", true);
-			rk1.CreateSubKey("msgdetach");
+			rk1.CreateSubKey("msgdetach").Close();
+			rk1.Close();
 			RegistryKey rk2 = Registry.LocalMachine;
 			rk2 = rk2.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach", true);
 			rk2.SetValue("OutputFolder",txtOutPath.Text);
 			rk2.SetValue("InputFolder",txtInPath.Text);
 			rk2.SetValue("DoSubDirs",(chkIncludeSubDirs.Checked ? "true" : "false"));
+			rk2.Close();
 		}
 
 		private void DoStoreAttachments(string thisEMLfile)
 		{
-			FileStream fs = new FileStream(thisEMLfile, FileMode.Open);
+			FileStream fs = new FileStream(thisEMLfile, FileMode.Open, FileAccess.Read);
 
 			MessageStream ms = null;
 			// A file the parser rejects is reported and skipped, with its stream closed before
@@ -386,8 +393,8 @@ namespace msgdetach
 						break;  // clean up before quit
 				}
 
-				// Quote, colon, slashes, wildcards and spaces become "_", e.g. "my file:v2.pdf"
-				// becomes "my_file_v2.pdf".
+				// Quote, colon, slashes, wildcards, angle brackets, pipe and spaces become "_", e.g.
+				// "my file:v2.pdf" becomes "my_file_v2.pdf".
 				string fname = ps.FileName;
 				fname = fname.Replace("\"", "_");
 				fname = fname.Replace(":", "_");
@@ -395,6 +402,9 @@ namespace msgdetach
 				fname = fname.Replace("\\", "_");
 				fname = fname.Replace("*", "_");
 				fname = fname.Replace("?", "_");
+				fname = fname.Replace("<", "_");
+				fname = fname.Replace(">", "_");
+				fname = fname.Replace("|", "_");
 				fname = fname.Replace(" ", "_");
 				// A part with no name but some content is saved as "unknown." plus its content
 				// type with "/" turned to ".", e.g. image/png gives "unknown.image.png". A part
@@ -403,17 +413,15 @@ namespace msgdetach
 				{
 					// CreateNew throws if the file exists, so the name must come from
 					// GetCertainFileName.
-					FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, "unknown." + ct.Replace("/", ".")), FileMode.CreateNew);
-					BinaryWriter writer = new BinaryWriter(FS);
-					writer.Write(ps.Content.ToArray());
-					writer.Close();
+					using (FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, "unknown." + ct.Replace("/", ".")), FileMode.CreateNew))
+					using (BinaryWriter writer = new BinaryWriter(FS))
+						writer.Write(ps.Content.ToArray());
 				}
 				else if (fname.Length > 0)
 				{
-					FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, fname), FileMode.CreateNew);
-					BinaryWriter writer = new BinaryWriter(FS);
-					writer.Write(ps.Content.ToArray());
-					writer.Close();
+					using (FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, fname), FileMode.CreateNew))
+					using (BinaryWriter writer = new BinaryWriter(FS))
+						writer.Write(ps.Content.ToArray());
 				}
 			}
 			foreach (AttachmentStream a in ms.Attachments)
@@ -428,6 +436,9 @@ namespace msgdetach
 				fname = fname.Replace("\\", "_");
 				fname = fname.Replace("*", "_");
 				fname = fname.Replace("?", "_");
+				fname = fname.Replace("<", "_");
+				fname = fname.Replace(">", "_");
+				fname = fname.Replace("|", "_");
 				fname = fname.Replace(" ", "_");
 				if (!registered)
 				{

@@ -103,8 +103,8 @@ public class Form1Tests : IDisposable
 			}
 		};
 		timer.Start();
-		((Button)Find(form, button)).PerformClick();
-		timer.Stop();
+		try { ((Button)Find(form, button)).PerformClick(); }
+		finally { timer.Stop(); }
 		return shown;
 	}
 
@@ -122,7 +122,9 @@ public class Form1Tests : IDisposable
 	public void ExtractSavesNamedAndUnnamedPartsFromSubFolders()
 	{
 		WriteTwoMails();
-		Assert.Equal(new[] { "ok done." }, Click(Open(true), "btnGo"));
+		// A mail that another program holds open for reading is read as well.
+		using (File.OpenRead(Path.Combine(input, "a.eml")))
+			Assert.Equal(new[] { "ok done." }, Click(Open(true), "btnGo"));
 		Assert.Equal(new[] { "my_file_v2(1).pdf", "my_file_v2.pdf", "q__.bin", "unknown.image.png" }, OutputFiles());
 		Assert.Equal("PDF one", Saved("my_file_v2.pdf"));
 		Assert.Equal("PDF two", Saved("my_file_v2(1).pdf"));
@@ -183,8 +185,11 @@ public class Form1Tests : IDisposable
 	[Fact]
 	public void SettingsSavedByExtractComeBackOnLoad()
 	{
-		Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\CalneVo\msgdetach", false);
-		Click(Open(false), "btnGo");
+		Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\CalneVo", false);
+		Form1 form = Open(false);
+		// Load only reads, so a user without rights to write the key can start the program.
+		Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo"));
+		Click(form, "btnGo");
 		Assert.Equal("false", Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach").GetValue("DoSubDirs"));
 
 		Form1 again = Shown();
