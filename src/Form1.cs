@@ -308,8 +308,7 @@ namespace msgdetach
 		{
 			// Opened for reading only, so no rights are needed under HKEY_LOCAL_MACHINE; the key
 			// is missing (OpenSubKey returns null) until StoreRegistryValues first creates it.
-			RegistryKey rk2 = Registry.LocalMachine;
-			rk2 = rk2.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach");
+			RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach");
 			if (rk2 == null)
 				return;
 			object temp = rk2.GetValue("OutputFolder");
@@ -321,7 +320,7 @@ namespace msgdetach
 			// Stored as "true" or "false"; any other text leaves the box unchecked.
 			temp = rk2.GetValue("DoSubDirs");
 			if (temp != null)
-				chkIncludeSubDirs.Checked = (temp.ToString() == "true" ? true : false);
+				chkIncludeSubDirs.Checked = temp.ToString() == "true";
 			rk2.Close();
 		}
 
@@ -336,8 +335,7 @@ namespace msgdetach
 			rk1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo", true);
 			rk1.CreateSubKey("msgdetach").Close();
 			rk1.Close();
-			RegistryKey rk2 = Registry.LocalMachine;
-			rk2 = rk2.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach", true);
+			RegistryKey rk2 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CalneVo\msgdetach", true);
 			rk2.SetValue("OutputFolder",txtOutPath.Text);
 			rk2.SetValue("InputFolder",txtInPath.Text);
 			rk2.SetValue("DoSubDirs",(chkIncludeSubDirs.Checked ? "true" : "false"));
@@ -461,14 +459,14 @@ namespace msgdetach
 		/// </summary>
 		private string GetCertainFileName(string outpath, string filename)
 		{
-			if (File.Exists(outpath + "\\" + filename) == true)  // rename the file
+			if (File.Exists(outpath + "\\" + filename))  // rename the file
 			{
 				string file;
 				int count = 1;
 				while (true)  // rename the file to file(n).ext
 				{
-					file = outpath + "\\" + Path.GetFileNameWithoutExtension(filename) + "(" + count.ToString() + ")" + Path.GetExtension(filename) + "";
-					if (File.Exists(file) == false) // this file name is free
+					file = outpath + "\\" + Path.GetFileNameWithoutExtension(filename) + "(" + count.ToString() + ")" + Path.GetExtension(filename);
+					if (!File.Exists(file)) // this file name is free
 						break;
 					count++;
 				}
@@ -484,8 +482,7 @@ namespace msgdetach
 			fbd.Description = "Please Select the Folder that contains your email files";
 			fbd.SelectedPath = txtInPath.Text;
 			fbd.ShowNewFolderButton = true;
-			DialogResult dr = new DialogResult();
-			dr = fbd.ShowDialog();
+			DialogResult dr = fbd.ShowDialog();
 			if (dr == DialogResult.OK)
 			{
 				// The trailing backslash keeps the path in the same form as the defaults.
@@ -499,8 +496,7 @@ namespace msgdetach
 			fbd.Description = "Please Select a Folder To Store your Extracted Output";
 			fbd.SelectedPath = txtOutPath.Text;
 			fbd.ShowNewFolderButton = true;
-			DialogResult dr = new DialogResult();
-			dr = fbd.ShowDialog();
+			DialogResult dr = fbd.ShowDialog();
 			if (dr == DialogResult.OK)
 			{
 				txtOutPath.Text = fbd.SelectedPath + "\\";
