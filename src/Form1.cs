@@ -410,14 +410,14 @@ namespace msgdetach
 				if (fname.Length == 0 && ps.Content.ToArray().Length > 0)  // write unknown file types
 				{
 					// CreateNew throws if the file exists, so the name must come from
-					// GetCertainFileName.
-					using (FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, "unknown." + ct.Replace("/", ".")), FileMode.CreateNew))
+					// GetFreeFileName.
+					using (FileStream FS = new FileStream(GetFreeFileName(txtOutPath.Text, "unknown." + ct.Replace("/", ".")), FileMode.CreateNew))
 					using (BinaryWriter writer = new BinaryWriter(FS))
 						writer.Write(ps.Content.ToArray());
 				}
 				else if (fname.Length > 0)
 				{
-					using (FileStream FS = new FileStream(GetCertainFileName(txtOutPath.Text, fname), FileMode.CreateNew))
+					using (FileStream FS = new FileStream(GetFreeFileName(txtOutPath.Text, fname), FileMode.CreateNew))
 					using (BinaryWriter writer = new BinaryWriter(FS))
 						writer.Write(ps.Content.ToArray());
 				}
@@ -448,7 +448,7 @@ namespace msgdetach
 					else if (outcount > triallimit)
 						break;  // clean up before quit
 				}
-				a.Save(GetCertainFileName(txtOutPath.Text, fname));
+				a.Save(GetFreeFileName(txtOutPath.Text, fname));
 			}
 			fs.Close();
 		}
@@ -457,7 +457,7 @@ namespace msgdetach
 		/// Returns outpath\filename, or the first free name(n).ext counting from 1, e.g. with
 		/// report.pdf and report(1).pdf taken it returns report(2).pdf.
 		/// </summary>
-		private string GetCertainFileName(string outpath, string filename)
+		private string GetFreeFileName(string outpath, string filename)
 		{
 			if (File.Exists(outpath + "\\" + filename))  // rename the file
 			{
